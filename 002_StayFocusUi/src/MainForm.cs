@@ -88,7 +88,7 @@ internal sealed class MainForm : Form
             onlyHere, start, apps);
 
         stop.Margin = new Padding(0, 16, 0, 0);
-        stop.Click += async (_, _) => await Act(new PipeRequest { Type = "stop" });
+        stop.Click += async (_, _) => await Act(new PipeRequest("stop"));
         activeCard = Card(
             new Label
             {
@@ -103,7 +103,7 @@ internal sealed class MainForm : Form
             if (MessageBox.Show(this, "Disconnect this PC from your account? Blocking stops on this PC.",
                 "Stay Focus", MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
-                await Act(new PipeRequest { Type = "disconnect" });
+                await Act(new PipeRequest("disconnect"));
             }
         };
         var dashboard = new LinkLabel
@@ -263,7 +263,7 @@ internal sealed class MainForm : Form
 
     private async Task Connect()
     {
-        var reply = await Act(new PipeRequest { Type = "connect" });
+        var reply = await Act(new PipeRequest("connect"));
         // No URL means the connect call failed or gave nothing to open; Act has already shown any
         // error.
         if (reply.Url is null) return;
@@ -276,7 +276,7 @@ internal sealed class MainForm : Form
         if (lists.SelectedItem is not Blocklist list) return;
         // SelectedIndex lines up with Lengths because the items were added in that order and index
         // 0 is selected at construction.
-        await Act(new PipeRequest { Type = "start", Minutes = Lengths[length.SelectedIndex].Minutes, BlocklistId = list.Id, OnlyThisPc = onlyHere.Checked });
+        await Act(new PipeRequest("start") { Minutes = Lengths[length.SelectedIndex].Minutes, ListId = list.Id, On = onlyHere.Checked });
     }
 
     // Opens the app chooser and reports how many apps the list now blocks.
@@ -291,6 +291,6 @@ internal sealed class MainForm : Form
         if (chooser.ShowDialog(this) != DialogResult.OK) return;
         UpdateAppsLink();
         // The count is sent fire-and-forget; its reply and any failure are ignored.
-        _ = Client.CallAsync(new PipeRequest { Type = "app-count", BlocklistId = list.Id, AppCount = chooser.Count });
+        _ = Client.CallAsync(new PipeRequest("app-count") { ListId = list.Id, Count = chooser.Count });
     }
 }

@@ -70,16 +70,19 @@ internal sealed class Tray : ApplicationContext
         var q = System.Web.HttpUtility.ParseQueryString(uri.Query);
         // Blocks on the call, so this must not run on a thread with a UI message loop waiting on
         // it.
-        var reply = Client.CallAsync(new PipeRequest
+        var reply = Client.CallAsync(new PipeRequest("pair")
         {
-            Type = "pair", Server = q["server"], Code = q["code"], State = q["state"],
+            Server = q["server"], Code = q["code"], State = q["state"],
         }).GetAwaiter().GetResult();
         if (!reply.Ok)
             MessageBox.Show(reply.Error, "Stay Focus", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
+    // Mono opens no URL by shell execute: on Unix the desktop's opener takes it.
     public static void Browser(string url) => System.Diagnostics.Process.Start(
-        new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+        Environment.OSVersion.Platform == PlatformID.Unix
+            ? new System.Diagnostics.ProcessStartInfo("xdg-open", $"\"{url}\"") { UseShellExecute = false }
+            : new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
 
     private void Open()
     {
@@ -91,7 +94,7 @@ internal sealed class Tray : ApplicationContext
     private async Task Refresh()
     {
         // Uses a shorter timeout of 5 so a missing service does not stall the two-second poll.
-        var reply = await Client.CallAsync(new PipeRequest { Type = "status" }, 5);
+        var reply = await Client.CallAsync(new PipeRequest("status"), 5);
         status = reply.Status;
         form.Render(reply);
         // App blocking follows every status, including null when the call fails.
