@@ -49,7 +49,7 @@ public sealed class Service
     public async Task RunAsync(CancellationToken ct)
     {
         var resolver = ResolveAsync(ct);
-        if (credentials is not null) await BeginAsync();
+        if (credentials is not null) _ = BeginAsync();
         try
         {
             while (!ct.IsCancellationRequested)
