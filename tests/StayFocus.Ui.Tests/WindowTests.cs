@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using System.Reflection;
-using StayFocus;
-using StayFocus.Ui;
 
-namespace StayFocusUi.Tests;
+namespace StayFocus.Ui.Tests;
 
 // Runs under Mono and Xvfb; apps.json lives in a folder of the test's own.
 public class WindowTests
