@@ -14,7 +14,7 @@ internal static class Client
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
         // Identification lets the service see who is calling but not act as the caller.
-        using var pipe = new NamedPipeClientStream(".", "StayFocus.Service", PipeDirection.InOut,
+        using var pipe = new NamedPipeClientStream(".", Protocol.PipeName, PipeDirection.InOut,
             PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
 
         try
