@@ -25,7 +25,7 @@ internal sealed class ChooseAppsForm : Form
         "winlogon.exe",
     };
 
-    private readonly CheckedListBox list = new() { Dock = DockStyle.Fill, CheckOnClick = true, Font = Theme.F(10), BorderStyle = BorderStyle.None, IntegralHeight = false };
+    private readonly CheckedListBox list = new() { Dock = DockStyle.Fill, CheckOnClick = true, Font = Theme.Font(10), BorderStyle = BorderStyle.None, IntegralHeight = false };
     private readonly HashSet<string> before;
     private readonly bool locked;
     private readonly string listId;
@@ -51,7 +51,7 @@ internal sealed class ChooseAppsForm : Form
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MinimizeBox = MaximizeBox = false;
         BackColor = Color.White;
-        Font = Theme.F(10);
+        Font = Theme.Font(10);
         AutoScaleMode = AutoScaleMode.Dpi;
         listId = blocklist.Id;
 
@@ -105,7 +105,7 @@ internal sealed class ChooseAppsForm : Form
             }
         };
 
-        var hint = Theme.L("Tick the apps to block while this list is in a session. Open an app first to see it here, or add any program.", 10f, color: Theme.Muted);
+        var hint = Theme.Label("Tick the apps to block while this list is in a session. Open an app first to see it here, or add any program.", 10f, color: Theme.Muted);
         hint.MaximumSize = new Size(390, 0);
 
         var add = Theme.Secondary("Add a program…");

@@ -7,36 +7,36 @@ internal sealed class MainForm : Form
     private PipeReply? last;
 
     private readonly Panel connectCard, startCard, activeCard;
-    private readonly Label subtitle = Theme.L("", color: Theme.Muted);
-    private readonly Label error = Theme.L("", 9.5f, color: Color.FromArgb(0xa3, 0x36, 0x1f));
+    private readonly Label subtitle = Theme.Label("", color: Theme.Muted);
+    private readonly Label error = Theme.Label("", 9.5f, color: Color.FromArgb(0xa3, 0x36, 0x1f));
     private readonly Button connect = Theme.Primary("Connect this PC");
-    private readonly Label connectHint = Theme.L("", 9.5f, color: Theme.Muted);
+    private readonly Label connectHint = Theme.Label("", 9.5f, color: Theme.Muted);
 
-    private readonly ComboBox lists = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, Font = Theme.F(10) };
-    private readonly ComboBox length = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, Font = Theme.F(10) };
+    private readonly ComboBox lists = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, Font = Theme.Font(10) };
+    private readonly ComboBox length = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, Font = Theme.Font(10) };
     private readonly Button start = Theme.Primary("Start session");
     private readonly CheckBox onlyHere = new()
     {
-        Text = "Only on this PC", AutoSize = true, Font = Theme.F(10), ForeColor = Theme.Text,
+        Text = "Only on this PC", AutoSize = true, Font = Theme.Font(10), ForeColor = Theme.Text,
         Margin = new Padding(0, 10, 0, 0),
     };
     private readonly LinkLabel apps = new()
     {
-        AutoSize = true, Font = Theme.F(10), LinkColor = Theme.Accent, Margin = new Padding(0, 10, 0, 0),
+        AutoSize = true, Font = Theme.Font(10), LinkColor = Theme.Accent, Margin = new Padding(0, 10, 0, 0),
     };
 
     private readonly Label countdown = new()
     {
-        AutoSize = true, Font = Theme.F(34, FontStyle.Bold), ForeColor = Color.White,
+        AutoSize = true, Font = Theme.Font(34, FontStyle.Bold), ForeColor = Color.White,
         Margin = new Padding(0, 4, 0, 0),
     };
-    private readonly Label endsAt = new() { AutoSize = true, Font = Theme.F(10), ForeColor = Color.FromArgb(0xb9, 0xc9, 0xc4) };
+    private readonly Label endsAt = new() { AutoSize = true, Font = Theme.Font(10), ForeColor = Color.FromArgb(0xb9, 0xc9, 0xc4) };
     private readonly Button stop = Theme.Secondary("Stop session");
 
-    private readonly Label health = Theme.L("", 9.5f, color: Theme.Muted);
+    private readonly Label health = Theme.Label("", 9.5f, color: Theme.Muted);
     private readonly LinkLabel disconnect = new()
     {
-        Text = "Disconnect this PC", AutoSize = true, Font = Theme.F(9.5f), LinkColor = Theme.Muted,
+        Text = "Disconnect this PC", AutoSize = true, Font = Theme.Font(9.5f), LinkColor = Theme.Muted,
     };
     private readonly System.Windows.Forms.Timer tick = new() { Interval = 1000 };
 
@@ -52,7 +52,7 @@ internal sealed class MainForm : Form
         MaximizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
         BackColor = Theme.Page;
-        Font = Theme.F(10);
+        Font = Theme.Font(10);
         AutoScaleMode = AutoScaleMode.Dpi;
 
         var column = new FlowLayoutPanel
@@ -60,7 +60,7 @@ internal sealed class MainForm : Form
             Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false,
             AutoScroll = true, Padding = new Padding(28, 24, 28, 20),
         };
-        var heading = Theme.L("Stay Focus", 18, FontStyle.Bold, Theme.Accent);
+        var heading = Theme.Label("Stay Focus", 18, FontStyle.Bold, Theme.Accent);
         heading.Margin = new Padding(0);
         column.Controls.AddRange(new Control[]
         {
@@ -69,8 +69,8 @@ internal sealed class MainForm : Form
         });
 
         connectCard = Card(
-            Theme.L("Connect this PC", 13, FontStyle.Bold),
-            Theme.L("Link this PC to your Stay Focus account. Your browser opens; approve there and this window updates by itself.", color: Theme.Muted),
+            Theme.Label("Connect this PC", 13, FontStyle.Bold),
+            Theme.Label("Link this PC to your Stay Focus account. Your browser opens; approve there and this window updates by itself.", color: Theme.Muted),
             connect, connectHint);
         connect.Click += async (_, _) => await Connect();
 
@@ -82,9 +82,9 @@ internal sealed class MainForm : Form
         start.Click += async (_, _) => await Start();
         apps.LinkClicked += (_, _) => ChooseApps();
         startCard = Card(
-            Theme.L("Start a session", 13, FontStyle.Bold),
-            Theme.L("Blocklist", 9.5f, color: Theme.Muted), lists, Spacer(8),
-            Theme.L("Length", 9.5f, color: Theme.Muted), length,
+            Theme.Label("Start a session", 13, FontStyle.Bold),
+            Theme.Label("Blocklist", 9.5f, color: Theme.Muted), lists, Spacer(8),
+            Theme.Label("Length", 9.5f, color: Theme.Muted), length,
             onlyHere, start, apps);
 
         stop.Margin = new Padding(0, 16, 0, 0);
@@ -93,7 +93,7 @@ internal sealed class MainForm : Form
             new Label
             {
                 Text = "In a focus session", AutoSize = true,
-                Font = Theme.F(11, FontStyle.Bold), ForeColor = Theme.Mint,
+                Font = Theme.Font(11, FontStyle.Bold), ForeColor = Theme.Mint,
             },
             countdown, endsAt, stop);
         activeCard.BackColor = Theme.Night;
@@ -108,7 +108,7 @@ internal sealed class MainForm : Form
         };
         var dashboard = new LinkLabel
         {
-            Text = "Open the dashboard", AutoSize = true, Font = Theme.F(9.5f), LinkColor = Theme.Accent,
+            Text = "Open the dashboard", AutoSize = true, Font = Theme.Font(9.5f), LinkColor = Theme.Accent,
             Margin = new Padding(0, 0, 16, 0),
         };
         dashboard.LinkClicked += (_, _) => Tray.Browser("https://focus.example/app");
@@ -276,7 +276,7 @@ internal sealed class MainForm : Form
         if (lists.SelectedItem is not Blocklist list) return;
         // SelectedIndex lines up with Lengths because the items were added in that order and index
         // 0 is selected at construction.
-        await Act(new PipeRequest("start") { Minutes = Lengths[length.SelectedIndex].Minutes, ListId = list.Id, On = onlyHere.Checked });
+        await Act(new PipeRequest("start") { Minutes = Lengths[length.SelectedIndex].Minutes, ListId = list.Id, OnlyThisDevice = onlyHere.Checked });
     }
 
     // Opens the app chooser and reports how many apps the list now blocks.

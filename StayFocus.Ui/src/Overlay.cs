@@ -23,23 +23,23 @@ internal sealed class Overlay : Form
 
     private readonly Label headline = new()
     {
-        AutoSize = true, Font = Theme.F(28, FontStyle.Bold), ForeColor = Color.White,
+        AutoSize = true, Font = Theme.Font(28, FontStyle.Bold), ForeColor = Color.White,
         Anchor = AnchorStyles.None,
     };
     private readonly Label nudge = new()
     {
-        AutoSize = true, Font = Theme.F(12), ForeColor = ColorTranslator.FromHtml("#c4d1cd"),
+        AutoSize = true, Font = Theme.Font(12), ForeColor = ColorTranslator.FromHtml("#c4d1cd"),
         MaximumSize = new Size(560, 0), Anchor = AnchorStyles.None,
         TextAlign = ContentAlignment.MiddleCenter,
     };
     private readonly Label time = new()
     {
-        AutoSize = true, Font = Theme.F(44, FontStyle.Bold), ForeColor = Color.White,
+        AutoSize = true, Font = Theme.Font(44, FontStyle.Bold), ForeColor = Color.White,
         Anchor = AnchorStyles.None, Margin = new Padding(0, 28, 0, 0),
     };
     private readonly Label ends = new()
     {
-        AutoSize = true, Font = Theme.F(10.5f), ForeColor = ColorTranslator.FromHtml("#9fb2ad"),
+        AutoSize = true, Font = Theme.Font(10.5f), ForeColor = ColorTranslator.FromHtml("#9fb2ad"),
         Anchor = AnchorStyles.None,
     };
 
@@ -58,7 +58,7 @@ internal sealed class Overlay : Form
         {
             Text = "Back to focus", FlatStyle = FlatStyle.Flat,
             BackColor = ColorTranslator.FromHtml("#5cc4ad"), ForeColor = ColorTranslator.FromHtml("#0b1513"),
-            Font = Theme.F(11, FontStyle.Bold), AutoSize = true, Padding = new Padding(22, 8, 22, 8),
+            Font = Theme.Font(11, FontStyle.Bold), AutoSize = true, Padding = new Padding(22, 8, 22, 8),
             Anchor = AnchorStyles.None, Margin = new Padding(0, 32, 0, 0), Cursor = Cursors.Hand,
         };
         back.FlatAppearance.BorderSize = 0;
@@ -71,7 +71,7 @@ internal sealed class Overlay : Form
         };
         var brand = new Label
         {
-            Text = "Stay Focus", AutoSize = true, Font = Theme.F(12, FontStyle.Bold), ForeColor = Theme.Mint,
+            Text = "Stay Focus", AutoSize = true, Font = Theme.Font(12, FontStyle.Bold), ForeColor = Theme.Mint,
             Anchor = AnchorStyles.None, Margin = new Padding(0, 0, 0, 36),
         };
         foreach (Control c in new Control[] { brand, headline, nudge, time, ends, back })

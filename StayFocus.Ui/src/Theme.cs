@@ -16,7 +16,7 @@ internal static class Theme
     /// <summary>
     /// Every call makes a new Font; callers own it.
     /// </summary>
-    public static Font F(float size, FontStyle style = FontStyle.Regular) =>
+    public static Font Font(float size, FontStyle style = FontStyle.Regular) =>
         new("Segoe UI", size, style);
 
     // The icon the project ships, used by the window and the tray alike.
@@ -42,7 +42,7 @@ internal static class Theme
         b.FlatAppearance.BorderColor = back == Color.White ? Line : back;
         b.BackColor = back;
         b.ForeColor = fore;
-        b.Font = F(10, FontStyle.Bold);
+        b.Font = Font(10, FontStyle.Bold);
         b.AutoSize = true;
         b.Padding = new Padding(14, 6, 14, 6);
         b.Cursor = Cursors.Hand;
@@ -53,10 +53,10 @@ internal static class Theme
     /// MaximumSize width 420 with height 0 makes long text wrap inside a card instead of widening
     /// it.
     /// </summary>
-    public static Label L(string text, float size = 10, FontStyle style = FontStyle.Regular, Color? color = null) =>
+    public static Label Label(string text, float size = 10, FontStyle style = FontStyle.Regular, Color? color = null) =>
         new()
         {
-            Text = text, Font = F(size, style), ForeColor = color ?? Text, AutoSize = true,
+            Text = text, Font = Font(size, style), ForeColor = color ?? Text, AutoSize = true,
             MaximumSize = new Size(420, 0), Margin = new Padding(0, 0, 0, 6),
         };
 
