@@ -75,19 +75,19 @@ public static class Dns
     /// <summary>Hosts-file style: the name resolves to 0.0.0.0 / ::.</summary>
     public static byte[] BlockedAnswer(ReadOnlySpan<byte> query, Question q)
     {
-        var host = q.Type == 1;
+        var v4 = q.Type == 1;
         var v6 = q.Type == 28;
         var res = new List<byte>
         {
-            query[0], query[1], (byte)(0x80 | (query[2] & 1)), 0x80, 0, 1, 0, (byte)((host || v6 ? 1 : 0)), 0, 0, 0, 0,
+            query[0], query[1], (byte)(0x80 | (query[2] & 1)), 0x80, 0, 1, 0, (byte)(v4 || v6 ? 1 : 0), 0, 0, 0, 0,
         };
         res.AddRange(query.Slice(12, q.End - 12).ToArray());
-        if (host || v6)
+        if (v4 || v6)
         {
             // The name pointer 0xC00C refers back to the question name at offset 12, with class IN
             // and a 1 s TTL so a lifted block takes effect quickly.
             res.AddRange([0xC0, 0x0C, 0, (byte)q.Type, 0, 1, 0, 0, 0, 1]);
-            var len = host ? 4 : 16;
+            var len = v4 ? 4 : 16;
             res.Add(0); res.Add((byte)len);
             res.AddRange(new byte[len]);
         }
