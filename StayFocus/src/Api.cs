@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -31,8 +30,8 @@ public sealed class StayFocusApi(
 
     public async Task<Credentials> PairAsync(string server, string code)
     {
-        var res = await CallAsync(server, HttpMethod.Post, "/auth/pair", null,
-            new JsonObject { ["code"] = code })!;
+        var res = (await CallAsync(server, HttpMethod.Post, "/auth/pair", null,
+            new JsonObject { ["code"] = code }))!;
         var c = new Credentials(
             server,
             res["accessToken"]!.GetValue<string>(),
@@ -130,8 +129,8 @@ public sealed class StayFocusApi(
         req.Headers.Accept.ParseAdd("text/event-stream");
         // A separate client is used because the shared client's 20 s timeout would cut off a
         // held-open stream.
-        using var stream = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
-        using var res = await stream.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
+        using var client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+        using var res = await client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
         res.EnsureSuccessStatusCode();
         using var reader = new StreamReader(await res.Content.ReadAsStreamAsync(ct));
         using var idle = CancellationTokenSource.CreateLinkedTokenSource(ct);
