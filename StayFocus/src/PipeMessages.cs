@@ -1,6 +1,3 @@
-using System.Text.Json.Serialization;
-using StayFocus;
-
 namespace StayFocus;
 
 /// <summary>Request from the UI to the service over the named pipe.</summary>
@@ -11,7 +8,7 @@ public sealed record PipeRequest(
     string? State = null,
     int? Minutes = null,
     string? ListId = null,
-    bool? On = null,
+    bool? OnlyThisDevice = null,
     int? Count = null);
 
 /// <summary>

@@ -118,7 +118,7 @@ public sealed class Service
             case "start":
                 await api.RequestAsync(HttpMethod.Post, "/devices/{deviceId}/sessions", new JsonObject
                 {
-                    ["blocklistId"] = r.ListId, ["minutes"] = r.Minutes, ["onlyThisDevice"] = r.On ?? false,
+                    ["blocklistId"] = r.ListId, ["minutes"] = r.Minutes, ["onlyThisDevice"] = r.OnlyThisDevice ?? false,
                 });
                 await SyncAsync();
                 return new PipeReply(true);

@@ -161,7 +161,7 @@ public sealed class ServiceTests : IAsyncLifetime
     {
         await Pair();
         var other = await OtherDevice();
-        Assert.True((await Call(new PipeRequest("start") { ListId = "social", Minutes = 25, On = true })).Ok);
+        Assert.True((await Call(new PipeRequest("start") { ListId = "social", Minutes = 25, OnlyThisDevice = true })).Ok);
         var rules = await other.RequestAsync(HttpMethod.Get, "/devices/{deviceId}/rules");
         Assert.False(rules!["rules"]!["active"]!.GetValue<bool>());
         Assert.True((await Call(new PipeRequest("stop"))).Ok);
